@@ -1,0 +1,39 @@
+using System.Linq;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Managers;
+using UnityEngine;
+using Xunit;
+
+namespace YumekawaWeapons.Tests
+{
+    public class WearableTests
+    {
+        [Fact]
+        public void Wearables_HaveTheirDropModel_HiddenBaseVisuals_AndAClonedEffectWithTheirIcon()
+        {
+            using var host = new Host().StartGame();
+            StatusEffect crownEffect = Host.Shared("HelmetCrownofValheim").m_equipStatusEffect;
+
+            foreach (string name in new[] { "head_minihut", "head_catear", "head_rabbitear", "access_brooch2" })
+            {
+                GameObject prefab = Host.Prefab(name);
+                ItemDrop.ItemData.SharedData shared = Host.Shared(name);
+                Transform drop = prefab.transform.Find("model/yumekawa_drop_model_" + name);
+                Assert.True(drop.GetComponent<Renderer>().enabled);
+                Assert.False(prefab.transform.Find("model").GetComponent<Renderer>().enabled);
+                Assert.EndsWith(name + (name.StartsWith("head_") ? "_extreme" : "_cape"), shared.m_equipStatusEffect.name);
+                Assert.Same(shared.m_icons.Single(), shared.m_equipStatusEffect.m_icon);
+                RequirementConfig feathers = ItemManager.Instance.GetItem(name).ItemConfig.Requirements.Single();
+                Assert.Equal(("Feathers", 200, 25), (feathers.Item, feathers.Amount, feathers.AmountPerLevel));
+            }
+
+            Assert.Equal(ItemDrop.ItemData.ItemType.Helmet, Host.Shared("head_catear").m_itemType);
+            Assert.False(Host.Prefab("head_catear").transform.Find("attach").GetComponent<Renderer>().enabled);
+            Assert.Null(crownEffect.m_icon);
+            Assert.Equal(56, (int)Host.Shared("access_brooch2").m_itemType);
+            Assert.Null(Host.Prefab("access_brooch2").transform.Find("attach"));
+            Assert.NotNull(Host.Prefab("access_brooch2").transform.Find("attach_back/default/yumekawa_back_ribbon"));
+        }
+    }
+}
