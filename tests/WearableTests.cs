@@ -35,5 +35,30 @@ namespace YumekawaWeapons.Tests
             Assert.Null(Host.Prefab("access_brooch2").transform.Find("attach"));
             Assert.NotNull(Host.Prefab("access_brooch2").transform.Find("attach_back/default/yumekawa_back_ribbon"));
         }
+
+        [Fact]
+        public void HeadWear_IsPlacedOnTheWornHelmet_AtTheEndOfTheFrame()
+        {
+            using var host = new Host().StartGame();
+            ConfigFile config = host.Plugin.Config;
+            const string section = "Position - ねこみみ";
+
+            ItemDrop.ItemData catEars = host.Take("head_catear");
+            Assert.True(host.Player.EquipItem(catEars));
+            Frame.End();
+
+            Transform helmet = host.Player.m_visEquipment.m_helmetJoint.GetChild(0);
+            Transform model = helmet.Find("yumekawa_runtime_head_catear");
+            Assert.Contains("Jotunn BoneReorder skipped: mesh-only wearable=head_catear", host.Log);
+            Host.Near(new Vector3(config.Bind(section, "X", 0f).Value, config.Bind(section, "Y", 0f).Value, config.Bind(section, "Z", 0f).Value), model.localPosition);
+            Host.Near(new Vector3(config.Bind(section, "角度X", 0f).Value, config.Bind(section, "角度Y", 0f).Value, config.Bind(section, "角度Z", 0f).Value), model.localEulerAngles);
+            Host.Near(Vector3.one * config.Bind(section, "サイズ倍率", 0f).Value, model.localScale);
+            Assert.True(model.GetComponent<Renderer>().enabled);
+            Assert.False(helmet.GetComponent<Renderer>().enabled);
+
+            host.Player.UnequipItem(catEars);
+            Frame.End();
+            Assert.Equal(0, host.Player.m_visEquipment.m_helmetJoint.childCount);
+        }
     }
 }
