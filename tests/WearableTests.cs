@@ -60,5 +60,51 @@ namespace YumekawaWeapons.Tests
             Frame.End();
             Assert.Equal(0, host.Player.m_visEquipment.m_helmetJoint.childCount);
         }
+
+        [Fact]
+        public void Ribbon_IsWornOutsideTheSlots_WithItsEffectWeightAndBackModel_UntilTakenOff()
+        {
+            using var host = new Host().StartGame();
+            Player player = host.Player;
+            ConfigFile config = host.Plugin.Config;
+            const string section = "Position - りぼんのブローチ";
+            string[] Effects() => player.m_seman.GetStatusEffects().Select(effect => effect.name).ToArray();
+            Transform[] BackModels() => player.m_visEquipment.m_backJoint.GetComponentsInChildren<Transform>(true)
+                .Where(t => t.name == "yumekawa_back_ribbon").ToArray();
+
+            ItemDrop.ItemData ribbon = host.Take("access_brooch2");
+            Assert.True(player.EquipItem(ribbon));
+            Frame.End();
+            Assert.True(player.IsItemEquiped(ribbon));
+            Assert.EndsWith("access_brooch2_cape", Effects().Single());
+            Assert.Equal(ribbon.m_shared.m_weight, player.GetEquipmentWeight());
+            Transform back = BackModels().Single();
+            Host.Near(new Vector3(config.Bind(section, "X", 0f).Value, config.Bind(section, "Y", 0f).Value, config.Bind(section, "Z", 0f).Value), back.localPosition);
+            Host.Near(new Vector3(config.Bind(section, "角度X", 0f).Value, config.Bind(section, "角度Y", 0f).Value, config.Bind(section, "角度Z", 0f).Value), back.localEulerAngles);
+            Host.Near(Vector3.one * config.Bind(section, "サイズ倍率", 0f).Value, back.localScale);
+
+            player.UnequipItem(ribbon);
+            Frame.End();
+            Assert.Empty(Effects());
+            Assert.Empty(BackModels());
+
+            ItemDrop.ItemData second = host.Take("access_brooch2");
+            player.EquipItem(ribbon);
+            player.EquipItem(second);
+            Frame.End();
+            Assert.False(player.IsItemEquiped(ribbon));
+            Assert.Single(Effects());
+            Assert.Single(BackModels());
+
+            player.UnequipAllItems();
+            Assert.Empty(Effects());
+
+            player.EquipItem(second);
+            player.GetInventory().RemoveItem(second);
+            Frame.End();
+            Assert.False(player.IsItemEquiped(second));
+            Assert.Empty(Effects());
+            Assert.Empty(BackModels());
+        }
     }
 }
