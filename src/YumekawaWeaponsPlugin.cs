@@ -640,6 +640,7 @@ namespace VelraNix
 
         private void SaveWearableConfig(string settingName)
         {
+            Config.Save();
         }
 
 

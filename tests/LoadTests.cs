@@ -40,5 +40,27 @@ namespace YumekawaWeapons.Tests
                 Assert.Contains("[Position - りぼんのブローチ]", File.ReadAllText(host.ConfigPath));
             });
         }
+
+        [Fact]
+        public void OnDestroy_SavesTheFile_RemovesThePatches_AndDropsTheHandler()
+        {
+            using (var host = new Host().StartGame())
+            {
+                File.Delete(host.ConfigPath);
+                Object.Destroy(host.Loader);
+
+                Assert.True(File.Exists(host.ConfigPath));
+                Assert.False(host.Player.EquipItem(host.Take("access_brooch2")));
+            }
+
+            using (var host = new Host())
+            {
+                Object.Destroy(host.Loader);
+                StandInGame.Start();
+                PrefabManager.RaiseVanillaPrefabsAvailable();
+
+                Assert.Null(Host.Prefab("armor_railgun"));
+            }
+        }
     }
 }
