@@ -14,10 +14,7 @@ PrefabManager.RaiseVanillaPrefabsAvailable();
 foreach (string itemName in args)
 {
     GameObject prefab = ObjectDB.instance.GetItemPrefab(itemName.GetStableHashCode());
-    if (prefab == null)
-        System.Console.WriteLine("No such item: " + itemName);
-    else
-        player.EquipItem(player.GetInventory().AddItem(prefab));
+    player.EquipItem(player.GetInventory().AddItem(prefab));
 }
 Frame.End();
 

@@ -108,15 +108,12 @@ public class SEMan
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
     /// <summary>An effect whose name hash is already active is not added twice.</summary>
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    public void AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
-        StatusEffect active = m_statusEffects.Find(effect => effect.NameHash() == statusEffect.NameHash());
-        if (active != null) return active;
-        m_statusEffects.Add(statusEffect);
-        return statusEffect;
+        if (!m_statusEffects.Exists(effect => effect.NameHash() == statusEffect.NameHash())) m_statusEffects.Add(statusEffect);
     }
 
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false) => m_statusEffects.RemoveAll(effect => effect.NameHash() == nameHash) > 0;
+    public void RemoveStatusEffect(int nameHash, bool quiet = false) => m_statusEffects.RemoveAll(effect => effect.NameHash() == nameHash);
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 }
@@ -135,11 +132,10 @@ public class Inventory
         return item;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
+    public void RemoveItem(ItemDrop.ItemData item)
     {
-        bool removed = m_inventory.Remove(item);
+        m_inventory.Remove(item);
         Changed();
-        return removed;
     }
 
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);

@@ -30,7 +30,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => id;
-        public override string ToString() => name;
 
         /// <summary>
         /// Clones a GameObject with its children and components, or any other object. Serializable
@@ -363,7 +362,7 @@ namespace UnityEngine
         public static AssetBundle LoadFromFile(string path)
         {
             if (!File.Exists(path)) return null;
-            return new AssetBundle { name = Path.GetFileName(path), assetNames = new HashSet<string>(File.ReadAllLines(path).Select(line => line.Trim())) };
+            return new AssetBundle { assetNames = new HashSet<string>(File.ReadAllLines(path).Select(line => line.Trim())) };
         }
 
         public T LoadAsset<T>(string assetName) where T : Object
