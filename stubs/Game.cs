@@ -288,14 +288,15 @@ public static class StandInGame
             NewChild(prefab.transform, "model").AddComponent<Renderer>();
             NewChild(prefab.transform, "attach").AddComponent<Renderer>();
             var damages = new HitData.DamageTypes { m_lightning = item.lightning, m_pickaxe = item.pickaxe, m_frost = item.frost, m_fire = item.fire };
-            ItemDrop.ItemData.SharedData shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
+            ItemDrop.ItemData data = prefab.AddComponent<ItemDrop>().m_itemData;
+            ItemDrop.ItemData.SharedData shared = data.m_shared;
             shared.m_name = item.name;
             shared.m_itemType = item.type;
             shared.m_damages = damages;
             shared.m_damagesPerLevel = new HitData.DamageTypes { m_lightning = damages.m_lightning / 2, m_pickaxe = damages.m_pickaxe / 4, m_frost = damages.m_frost / 2, m_fire = damages.m_fire / 2 };
             if (item.name == "CapeFeather" || item.name == "HelmetCrownofValheim")
                 shared.m_equipStatusEffect = new StatusEffect { name = "SetEffect_" + item.name };
-            prefab.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = prefab;
+            data.m_dropPrefab = prefab;
             ObjectDB.instance.m_items.Add(prefab);
         }
 

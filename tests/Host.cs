@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BepInEx;
+using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using VelraNix;
@@ -69,6 +70,14 @@ namespace YumekawaWeapons.Tests
             {
                 File.WriteAllText(BundlePath, original);
             }
+        }
+
+        /// <summary>The model stands at its section's X/Y/Z and angles, at its size (the placeholder models' own scale is 1).</summary>
+        internal static void Placed(ConfigFile config, string section, Transform model)
+        {
+            Near(new Vector3(config.Bind(section, "X", 0f).Value, config.Bind(section, "Y", 0f).Value, config.Bind(section, "Z", 0f).Value), model.localPosition);
+            Near(new Vector3(config.Bind(section, "角度X", 0f).Value, config.Bind(section, "角度Y", 0f).Value, config.Bind(section, "角度Z", 0f).Value), model.localEulerAngles);
+            Near(Vector3.one * config.Bind(section, "サイズ倍率", 0f).Value, model.localScale);
         }
 
         internal static void Near(Vector3 expected, Vector3 actual)

@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
@@ -40,8 +39,6 @@ namespace YumekawaWeapons.Tests
         public void HeadWear_IsPlacedOnTheWornHelmet_AtTheEndOfTheFrame()
         {
             using var host = new Host().StartGame();
-            ConfigFile config = host.Plugin.Config;
-            const string section = "Position - ねこみみ";
 
             ItemDrop.ItemData catEars = host.Take("head_catear");
             Assert.True(host.Player.EquipItem(catEars));
@@ -50,9 +47,7 @@ namespace YumekawaWeapons.Tests
             Transform helmet = host.Player.m_visEquipment.m_helmetJoint.GetChild(0);
             Transform model = helmet.Find("yumekawa_runtime_head_catear");
             Assert.Contains("Jotunn BoneReorder skipped: mesh-only wearable=head_catear", host.Log);
-            Host.Near(new Vector3(config.Bind(section, "X", 0f).Value, config.Bind(section, "Y", 0f).Value, config.Bind(section, "Z", 0f).Value), model.localPosition);
-            Host.Near(new Vector3(config.Bind(section, "角度X", 0f).Value, config.Bind(section, "角度Y", 0f).Value, config.Bind(section, "角度Z", 0f).Value), model.localEulerAngles);
-            Host.Near(Vector3.one * config.Bind(section, "サイズ倍率", 0f).Value, model.localScale);
+            Host.Placed(host.Plugin.Config, "Position - ねこみみ", model);
             Assert.True(model.GetComponent<Renderer>().enabled);
             Assert.False(helmet.GetComponent<Renderer>().enabled);
 
@@ -66,8 +61,6 @@ namespace YumekawaWeapons.Tests
         {
             using var host = new Host().StartGame();
             Player player = host.Player;
-            ConfigFile config = host.Plugin.Config;
-            const string section = "Position - りぼんのブローチ";
             string[] Effects() => player.m_seman.GetStatusEffects().Select(effect => effect.name).ToArray();
             Transform[] BackModels() => player.m_visEquipment.m_backJoint.GetComponentsInChildren<Transform>(true)
                 .Where(t => t.name == "yumekawa_back_ribbon").ToArray();
@@ -79,9 +72,7 @@ namespace YumekawaWeapons.Tests
             Assert.EndsWith("access_brooch2_cape", Effects().Single());
             Assert.Equal(ribbon.m_shared.m_weight, player.GetEquipmentWeight());
             Transform back = BackModels().Single();
-            Host.Near(new Vector3(config.Bind(section, "X", 0f).Value, config.Bind(section, "Y", 0f).Value, config.Bind(section, "Z", 0f).Value), back.localPosition);
-            Host.Near(new Vector3(config.Bind(section, "角度X", 0f).Value, config.Bind(section, "角度Y", 0f).Value, config.Bind(section, "角度Z", 0f).Value), back.localEulerAngles);
-            Host.Near(Vector3.one * config.Bind(section, "サイズ倍率", 0f).Value, back.localScale);
+            Host.Placed(host.Plugin.Config, "Position - りぼんのブローチ", back);
 
             player.UnequipItem(ribbon);
             Frame.End();
