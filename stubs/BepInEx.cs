@@ -116,7 +116,10 @@ namespace BepInEx.Configuration
             if (entries.TryGetValue((section, key), out ConfigEntryBase bound)) return (ConfigEntry<T>)bound;
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (fileValues.TryGetValue((section, key), out string text))
-                entry.SetWithoutEvent((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
+            {
+                try { entry.SetWithoutEvent((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
+                catch (Exception e) when (e is FormatException || e is OverflowException) { } // a value that cannot be read leaves the default
+            }
             entries.Add((section, key), entry);
             return entry;
         }
