@@ -14,6 +14,11 @@ PrefabManager.RaiseVanillaPrefabsAvailable();
 foreach (string itemName in args)
 {
     GameObject prefab = ObjectDB.instance.GetItemPrefab(itemName.GetStableHashCode());
+    if (prefab == null)
+    {
+        System.Console.WriteLine("No such item: " + itemName);
+        continue;
+    }
     player.EquipItem(player.GetInventory().AddItem(prefab));
 }
 Frame.End();
