@@ -45,14 +45,12 @@ namespace YumekawaWeapons.Tests
             Frame.End();
             Transform hat = host.Player.m_visEquipment.m_helmetJoint.GetChild(0).Find("yumekawa_runtime_head_minihut");
             const string top = "ミニハット専用 - 上に乗せる";
-            var topPosition = new Vector3(config.Bind(top, "X", 0f).Value, config.Bind(top, "Y", 0f).Value, config.Bind(top, "Z", 0f).Value);
 
             config.Bind("ミニハット専用", "表示プリセット", "").Value = "上に乗せる";
-            Host.Near(topPosition, hat.localPosition);
-            Host.Near(Vector3.one * config.Bind(top, "サイズ倍率", 0f).Value, hat.localScale);
+            Host.Placed(config, top, hat);
 
             config.Bind("ミニハット専用 - 深くかぶる", "X", 0f).Value = 0.3f;
-            Host.Near(topPosition, hat.localPosition);
+            Host.Placed(config, top, hat);
             Assert.Equal(0.3f, new ConfigFile(host.ConfigPath).Bind("ミニハット専用 - 深くかぶる", "X", 0f).Value);
         }
     }
