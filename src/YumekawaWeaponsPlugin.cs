@@ -1685,7 +1685,7 @@ namespace VelraNix
             // MemberwiseClone gives the clone its own copy first, so only the new item gets
             // stronger and the base item keeps its values. The copy is shallow, so fields holding
             // reference types still point at the same objects as the base.
-            if (HasWeaponTuning(prefabName) && ReferenceEquals(drop.m_itemData.m_shared, baseDrop.m_itemData.m_shared))
+            if ((HasWeaponTuning(prefabName) || lightningDamageMultiplier > 1f) && ReferenceEquals(drop.m_itemData.m_shared, baseDrop.m_itemData.m_shared))
             {
                 var cloneShared = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                 if (cloneShared == null) throw new InvalidOperationException("SharedData clone unavailable: " + prefabName);
