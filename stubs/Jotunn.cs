@@ -110,10 +110,6 @@ namespace Jotunn.Managers
 
         public CustomItem GetItem(string name) => items.Find(item => item.ItemPrefab.name == name);
     }
-
-    public sealed class SynchronizationManager
-    {
-    }
 }
 
 namespace Jotunn.Utils

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine, UnityEngine.SceneManagement), which cannot be had
+// Stand-in for the Unity engine (UnityEngine), which cannot be had
 // here: a GameObject/Transform tree with components, Instantiate and Destroy, asset bundles read
 // from a plain list of asset names, coroutines, and Frame.End for the host to end a frame. Only what
 // the plugin, the example and the tests use.
@@ -435,13 +435,5 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
-    }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    /// <summary>Only here so that the namespace the plugin names exists; nothing calls into it.</summary>
-    public struct Scene
-    {
     }
 }
