@@ -662,14 +662,14 @@ namespace VelraNix
                 float defaultX = def.PrefabName == "head_catear" ? 0f : def.PrefabName == "head_rabbitear" ? -0.004201681f : def.PrefabName == "access_brooch1" ? -1.7403410f : def.PrefabName == "access_brooch2" ? 0.09663869f : 0f;
                 float defaultY = def.PrefabName == "head_catear" ? 0.105042f : def.PrefabName == "head_rabbitear" ? 0.1890756f : def.PrefabName == "access_brooch1" ? 0.004201584f : def.PrefabName == "access_brooch2" ? 0.5f : 0f;
                 float defaultZ = def.PrefabName == "head_catear" ? -0.008403362f : def.PrefabName == "head_rabbitear" ? 0.01680672f : def.PrefabName == "access_brooch1" ? 0.004201679f : def.PrefabName == "access_brooch2" ? -0.1554622f : 0f;
-                float positionMin = heartBrooch ? -1.7874f : -0.5f;
-                float positionMax = heartBrooch ? -1.6874f : 0.5f;
-                float typedMin = heartBrooch ? -0.0458f : -0.5f;
-                float typedMax = heartBrooch ? 0.0542f : 0.5f;
+                float offsetXMin = heartBrooch ? -1.7874f : -0.5f;
+                float offsetXMax = heartBrooch ? -1.6874f : 0.5f;
+                float offsetYZMin = heartBrooch ? -0.0458f : -0.5f;
+                float offsetYZMax = heartBrooch ? 0.0542f : 0.5f;
                 object[] configAttributes = heartBrooch ? new object[] { new YumekawaConfigManagerAttributes { Step = 0.0001f } } : new object[0];
-                def.OffsetX = Config.Bind(section, "X", defaultX, new ConfigDescription("装着モデルの左右位置（ハートのブローチは0.0001刻み）", new AcceptableValueRange<float>(positionMin, positionMax), configAttributes));
-                def.OffsetY = Config.Bind(section, "Y", defaultY, new ConfigDescription("装着モデルの上下位置（ハートのブローチは0.0001刻み）", new AcceptableValueRange<float>(typedMin, typedMax), configAttributes));
-                def.OffsetZ = Config.Bind(section, "Z", defaultZ, new ConfigDescription("装着モデルの前後位置（ハートのブローチは0.0001刻み）", new AcceptableValueRange<float>(typedMin, typedMax), configAttributes));
+                def.OffsetX = Config.Bind(section, "X", defaultX, new ConfigDescription("装着モデルの左右位置（ハートのブローチは0.0001刻み）", new AcceptableValueRange<float>(offsetXMin, offsetXMax), configAttributes));
+                def.OffsetY = Config.Bind(section, "Y", defaultY, new ConfigDescription("装着モデルの上下位置（ハートのブローチは0.0001刻み）", new AcceptableValueRange<float>(offsetYZMin, offsetYZMax), configAttributes));
+                def.OffsetZ = Config.Bind(section, "Z", defaultZ, new ConfigDescription("装着モデルの前後位置（ハートのブローチは0.0001刻み）", new AcceptableValueRange<float>(offsetYZMin, offsetYZMax), configAttributes));
                 float defaultRotationX = def.PrefabName == "head_catear" ? 0f : def.PrefabName == "head_rabbitear" ? 0f : def.PrefabName == "access_brooch2" ? -6.050422f : 0f;
                 float defaultRotationY = def.PrefabName == "head_catear" ? 0f : def.PrefabName == "head_rabbitear" ? 0f : def.PrefabName == "access_brooch2" ? 69.57986f : 0f;
                 float defaultRotationZ = def.PrefabName == "head_catear" ? 0f : def.PrefabName == "head_rabbitear" ? 0f : def.PrefabName == "access_brooch2" ? 22.68907f : 0f;
@@ -1194,7 +1194,7 @@ namespace VelraNix
             }
 
             bool isHelmet = shared.m_itemType == ItemDrop.ItemData.ItemType.Helmet;
-            bool isBackpack = shared.m_itemType == ItemDrop.ItemData.ItemType.Trinket;
+            bool isTrinket = shared.m_itemType == ItemDrop.ItemData.ItemType.Trinket;
             bool isShoulder = shared.m_itemType == ItemDrop.ItemData.ItemType.Shoulder;
 
             // head_ items must be cloned from a Helmet base, because runtime placement for them is
@@ -1228,16 +1228,16 @@ namespace VelraNix
             DisableHolderRenderersOnly(dropHolder);
             AddWearableModel(def, dropHolder, "yumekawa_drop_model_" + def.PrefabName);
 
-            if (isBackpack)
+            if (isTrinket)
             {
                 // Prefab側のdropモデルだけを表示源にする。
-                Transform backpackDrop = FindChildRecursive(prefab.transform, "yumekawa_drop_model_" + def.PrefabName);
+                Transform trinketDrop = FindChildRecursive(prefab.transform, "yumekawa_drop_model_" + def.PrefabName);
                 // Trinket-type items show only the custom drop model. Every other renderer on the
                 // prefab is turned off.
                 foreach (Renderer renderer in prefab.GetComponentsInChildren<Renderer>(true))
                 {
                     if (renderer == null) continue;
-                    if (backpackDrop != null && renderer.transform.IsChildOf(backpackDrop)) continue;
+                    if (trinketDrop != null && renderer.transform.IsChildOf(trinketDrop)) continue;
                     renderer.enabled = false;
                 }
             }
@@ -1274,7 +1274,7 @@ namespace VelraNix
                 DisableHolderRenderersOnly(attachBackDefault);
                 AddWearableModel(def, attachBackDefault, "yumekawa_back_ribbon");
             }
-            else if (!isBackpack)
+            else if (!isTrinket)
             {
                 if (isHelmet)
                 {
@@ -1309,7 +1309,7 @@ namespace VelraNix
                 "[Brinolix's Yumekawa Weapons] Wearable prefab prepared: "
                 + def.PrefabName
                 + " ItemType=" + shared.m_itemType
-                + " EquipHolder=" + (isBackpack ? "SetTrinketItem/chest-bone" : "runtime VisEquipment result")
+                + " EquipHolder=" + (isTrinket ? "SetTrinketItem/chest-bone" : "runtime VisEquipment result")
                 + " AttachExists=" + (oldAttach != null || def.PrefabName == "access_brooch2")
                 + " AttachSkinExists=" + (oldAttachSkin != null)
                 + " DropHolder=" + dropHolder.name
@@ -1448,11 +1448,11 @@ namespace VelraNix
             }
 
             // 再利用できる既存Runtimeがない場合のみ、装備例・本体の表示を整理してから最初の正規モデルを生成する。
-            foreach (Renderer example in attachedRoot.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer renderer in attachedRoot.GetComponentsInChildren<Renderer>(true))
             {
-                if (example == null) continue;
-                if (example.transform.name.StartsWith("yumekawa_", StringComparison.Ordinal)) continue;
-                example.enabled = false;
+                if (renderer == null) continue;
+                if (renderer.transform.name.StartsWith("yumekawa_", StringComparison.Ordinal)) continue;
+                renderer.enabled = false;
             }
 
             // The clone is named "yumekawa_runtime_" + PrefabName. For head_ items this gives the
@@ -1687,9 +1687,9 @@ namespace VelraNix
             // reference types still point at the same objects as the base.
             if ((HasWeaponTuning(prefabName) || lightningDamageMultiplier > 1f) && ReferenceEquals(drop.m_itemData.m_shared, baseDrop.m_itemData.m_shared))
             {
-                var cloneShared = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                if (cloneShared == null) throw new InvalidOperationException("SharedData clone unavailable: " + prefabName);
-                drop.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)cloneShared.Invoke(baseDrop.m_itemData.m_shared, null);
+                var memberwiseCloneMethod = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                if (memberwiseCloneMethod == null) throw new InvalidOperationException("SharedData clone unavailable: " + prefabName);
+                drop.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)memberwiseCloneMethod.Invoke(baseDrop.m_itemData.m_shared, null);
             }
             ItemDrop.ItemData.SharedData effectSourceShared = baseDrop.m_itemData.m_shared;
 
@@ -1905,14 +1905,14 @@ namespace VelraNix
                 WearableDefinition def = Instance.FindWearableByHash(itemHash);
                 if (def == null || !def.PrefabName.StartsWith("head_", StringComparison.Ordinal)) return true;
 
-                bool hasSourceSocket = false;
+                bool hasSkinnedMesh = false;
                 if (instances != null)
                 {
                     foreach (GameObject instance in instances)
                     {
                         if (instance != null && instance.GetComponentsInChildren<SkinnedMeshRenderer>(true).Length > 0)
                         {
-                            hasSourceSocket = true;
+                            hasSkinnedMesh = true;
                             break;
                         }
                     }
@@ -1920,7 +1920,7 @@ namespace VelraNix
 
                 // Any SkinnedMeshRenderer in any instance keeps Jotunn's reorder. Only purely
                 // mesh-based head items skip it.
-                if (hasSourceSocket) return true;
+                if (hasSkinnedMesh) return true;
 
                 Instance.Logger.LogInfo("[Brinolix's Yumekawa Weapons] Jotunn BoneReorder skipped: mesh-only wearable=" + def.PrefabName + " itemHash=" + itemHash + " instances=" + (instances != null ? instances.Count : 0));
                 return false;
