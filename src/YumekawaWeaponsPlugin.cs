@@ -448,7 +448,7 @@ namespace VelraNix
 
             Logger.LogInfo("[Brinolix's Yumekawa Weapons] AssetBundle読み込み成功: " + assetPath);
 
-            PrefabManager.OnVanillaPrefabsAvailable += RegisterAllWeapons;
+            PrefabManager.OnVanillaPrefabsAvailable += RegisterAllItems;
         }
 
         private void OnDestroy()
@@ -465,7 +465,7 @@ namespace VelraNix
 
             // Removes the patches and the registration handler so nothing calls back into this
             // instance after teardown.
-            PrefabManager.OnVanillaPrefabsAvailable -= RegisterAllWeapons;
+            PrefabManager.OnVanillaPrefabsAvailable -= RegisterAllItems;
             if (wearableVisualHarmony != null)
             {
                 wearableVisualHarmony.UnpatchSelf();
@@ -548,7 +548,7 @@ namespace VelraNix
         /// Unsubscribing plus the flag make registration run only once, even if the vanilla-prefabs
         /// event fires again.
         /// </summary>
-        private void RegisterAllWeapons()
+        private void RegisterAllItems()
         {
             if (registrationStarted)
             {
@@ -556,7 +556,7 @@ namespace VelraNix
             }
 
             registrationStarted = true;
-            PrefabManager.OnVanillaPrefabsAvailable -= RegisterAllWeapons;
+            PrefabManager.OnVanillaPrefabsAvailable -= RegisterAllItems;
 
             int successCount = 0;
             int failureCount = 0;
@@ -1174,7 +1174,7 @@ namespace VelraNix
 
         /// <summary>
         /// This sets up a wearable prefab: the drop model under "model", placement by item type,
-        /// and checks that throw InvalidOperationException. RegisterAllWeapons counts those
+        /// and checks that throw InvalidOperationException. RegisterAllItems counts those
         /// exceptions as failures.
         /// </summary>
         private void PrepareWearablePrefab(WearableDefinition def, GameObject prefab, GameObject modelSource, ItemDrop.ItemData.SharedData shared, ItemDrop.ItemData.SharedData effectSourceShared)
